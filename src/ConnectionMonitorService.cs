@@ -1,0 +1,540 @@
+#region Using Directives
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Lifetime;
+using System.Threading;
+using System.Xml;
+
+using Connect.Interop;
+using Connect.Interop.ConnectData;
+
+using Btil.Interop;
+#endregion
+
+namespace ConnectionMonitor
+{
+    public delegate void TargetStatusChangedDelegate(String updatedTargetInfo);
+    public delegate void TargetAddedDelegate(String newTargetInfo);
+
+    /// <summary>
+    /// This class is the remoteable service.
+    /// </summary>
+    public class ConnectionMonitorService : MarshalByRefObject
+    {
+        #region Members
+
+        public const int TcpPort = 9998;
+
+        public TargetStatusChangedDelegate TargetStatusChanged;
+        public TargetAddedDelegate TargetAdded;
+
+        List<ConnectionMonitorTarget> _knownTargets = new List<ConnectionMonitorTarget>();
+
+        private System.Threading.Timer _gatewayStatusUpdater;
+        private System.Threading.Timer _btilStatusUpdater;
+
+        private bool _targetsScanned;
+
+        #endregion
+
+        #region Properties
+
+        public string TargetRepository { get; set; }
+
+        #endregion
+
+        #region Initialization
+
+        public void Initialize(ConnectionMonitorTarget[] knownTargets)
+        {
+            // Trigger initialization of managers; thier Initialize() methods are internally handling
+            // multiple calls.
+            ConnectManager.Initialize();
+            BtilManager.Initialize();
+
+            _knownTargets.Clear();
+
+            if (knownTargets != null && knownTargets.Length > 0)
+            {
+                _knownTargets.AddRange(knownTargets);
+            }
+
+            _gatewayStatusUpdater = new Timer(GatewayTimerTick,
+                                              null,
+                                              0, // start immediately
+                                              Timeout.Infinite);
+
+            _btilStatusUpdater = new Timer(BtilTimerTick,
+                                           null,
+                                           5000,
+                                           Timeout.Infinite);
+        }
+
+        /// <summary>
+        /// Return null so the object's lifetime is controlled externally
+        /// </summary>
+        /// <returns></returns>
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
+        ~ConnectionMonitorService()
+        {
+            Uninitialize();
+        }
+
+        #endregion
+
+        #region Status check timer ticks
+
+        private void GatewayTimerTick(object state)
+        {
+            UpdateAllTargetsStatus(false);
+
+            _gatewayStatusUpdater.Change(2000, Timeout.Infinite);
+        }
+
+        private void BtilTimerTick(object state)
+        {
+            UpdateAllTargetsStatus(true);
+
+            _btilStatusUpdater.Change(5000, Timeout.Infinite);
+        }
+
+        #endregion
+
+        #region Private methods
+
+        private void UpdateAllTargetsStatus(bool updateBtil)
+        {
+            List<ConnectionMonitorTarget> updatedTargets = new List<ConnectionMonitorTarget>();
+            List<ConnectionMonitorTarget> newTargets = new List<ConnectionMonitorTarget>();
+
+            if (!updateBtil)
+            {
+                UpdateGatewayStatus(updatedTargets, newTargets);
+            }
+            else
+            {
+                UpdateBtilStatus(updatedTargets, newTargets);
+            }
+
+            if (TargetStatusChanged != null)
+            {
+                foreach (ConnectionMonitorTarget target in updatedTargets)
+                {
+                    TargetStatusChanged(target.Serialize());
+                }
+            }
+            updatedTargets.Clear();
+
+            if (TargetAdded != null)
+            {
+                foreach (ConnectionMonitorTarget target in newTargets)
+                {
+                    TargetAdded(target.Serialize());
+                }
+            }
+            newTargets.Clear();
+
+            if (!_targetsScanned)
+            {
+                _targetsScanned = true;
+            }
+        }
+
+        private void UpdateGatewayStatus(List<ConnectionMonitorTarget> updatedTargets, List<ConnectionMonitorTarget> newTargets)
+        {
+            ConnectTarget[] connectTargets = ConnectManager.ListTargets(true, true);
+
+            foreach (ConnectTarget ct in connectTargets)
+            {
+                bool targetKnown = false;
+
+                foreach (ConnectionMonitorTarget knownTarget in _knownTargets)
+                {
+                    if (knownTarget.UniqueId == ct.TargetId)
+                    {
+                        targetKnown = true;
+
+                        if (knownTarget.ConnectTarget == null)
+                        {
+                            knownTarget.ConnectTarget = ct;
+                        }
+
+                        if (!knownTarget.ConnectTarget.Connected)
+                        {
+                            knownTarget.ConnectTarget.Connect();
+                        }
+
+                        if (!knownTarget.GatewayConnected)
+                        {
+                            knownTarget.GatewayConnected = true;
+                        }
+
+                        Connect_TEPStatusEnum tepStatus = knownTarget.ConnectTarget.TepStatus.state;
+                        if (knownTarget.TepStatus != tepStatus)
+                        {
+                            knownTarget.TepStatus = tepStatus;
+                        }
+
+                        DateTime tepExpirationDate = knownTarget.ConnectTarget.TepExpireDate;
+                        if (knownTarget.TepExpirationDate != tepExpirationDate)
+                        {
+                            knownTarget.TepExpirationDate = tepExpirationDate;
+                        }
+
+                        Connect_GTESStatusEnum gtesStatus = knownTarget.ConnectTarget.GtesStatus.state;
+                        if (knownTarget.GtesStatus != gtesStatus)
+                        {
+                            knownTarget.GtesStatus = gtesStatus;
+                        }
+
+                        DateTime gtesExpirationDate = knownTarget.ConnectTarget.GtesExpireDate;
+                        if (knownTarget.GtesExpirationDate != gtesExpirationDate)
+                        {
+                            knownTarget.GtesExpirationDate = gtesExpirationDate;
+                        }
+
+                        break;
+                    }
+                }
+
+                if (!targetKnown)
+                {
+                    bool matchedByName = false;
+                    string simTargetName = string.Empty;
+
+                    if (ct.IMEI != ct.TargetId)
+                    {
+                        // A sim target: look up its name in the target repository
+                        // and attach it to a known target of the same name.
+                        string targetFile = Path.Combine(TargetRepository, ct.TargetId + ".xml");
+                        if (File.Exists(targetFile))
+                        {
+                            XmlDocument document = new XmlDocument();
+                            document.XmlResolver = null;
+                            document.Load(targetFile);
+                            XmlNodeList nameNodes = document.GetElementsByTagName("TargetName");
+                            if (nameNodes.Count > 0)
+                            {
+                                simTargetName = nameNodes[0].InnerText;
+                            }
+                        }
+
+                        foreach (ConnectionMonitorTarget knownTarget in _knownTargets)
+                        {
+                            if (knownTarget.Name == simTargetName)
+                            {
+                                knownTarget.UniqueId = ct.TargetId;
+                                knownTarget.ConnectTarget = ct;
+                                knownTarget.GatewayConnected = true;
+                                updatedTargets.Add(knownTarget);
+                                matchedByName = true;
+                            }
+                        }
+                    }
+
+                    if (!matchedByName)
+                    {
+                        ConnectionMonitorTarget cmMonitorTarget = new ConnectionMonitorTarget();
+
+                        cmMonitorTarget.ConnectTarget = ct;
+                        cmMonitorTarget.ConnectTarget.Connect();
+                        cmMonitorTarget.GatewayConnected = true;
+                        cmMonitorTarget.IsSimTarget = ct.IMEI != ct.TargetId;
+
+                        if (cmMonitorTarget.IsSimTarget)
+                        {
+                            // Use the name from the target repository if there is one.
+                            // Otherwise the name can only be determined while the sim target
+                            // executor process is still running, by extracting it from
+                            // the target dll's path.
+                            if (!string.IsNullOrEmpty(simTargetName))
+                            {
+                                cmMonitorTarget.Name = simTargetName;
+                            }
+                            else
+                            {
+                                cmMonitorTarget.Name = ct.TargetId;
+
+                                Process[] processes = Process.GetProcessesByName("SimTargetExecutor");
+                                foreach (Process process in processes)
+                                {
+                                    if (int.Parse(ct.TargetId) == process.Id)
+                                    {
+                                        foreach (ProcessModule module in process.Modules)
+                                        {
+                                            if (module.FileName.ToLower().Contains("target.dll"))
+                                            {
+                                                cmMonitorTarget.Name = Directory.GetParent(module.FileName).Name;
+                                                break;
+                                            }
+                                        }
+                                        break;
+                                    }
+                                }
+                            }
+                        }
+                        else
+                        {
+                            cmMonitorTarget.Name = ct.TargetId;
+                        }
+
+                        cmMonitorTarget.TargetHandle = GetNewTargetHandle();
+                        cmMonitorTarget.UniqueId = ct.TargetId;
+                        if (!cmMonitorTarget.IsSimTarget)
+                        {
+                            cmMonitorTarget.TepStatus = ct.TepStatus.state;
+                            cmMonitorTarget.TepExpirationDate = ct.TepExpireDate;
+                            cmMonitorTarget.GtesStatus = ct.GtesStatus.state;
+                            cmMonitorTarget.GtesExpirationDate = ct.GtesExpireDate;
+                        }
+
+                        _knownTargets.Add(cmMonitorTarget);
+                        newTargets.Add(cmMonitorTarget);
+                    }
+                }
+            }
+
+            // Start detecting disconnections
+            List<ConnectionMonitorTarget> knownTargetsToRemove = new List<ConnectionMonitorTarget>();
+
+            foreach (ConnectionMonitorTarget knownTarget in _knownTargets)
+            {
+                // check if target is missing from updated status:
+                bool foundTargetInNewStatus = false;
+
+                foreach (ConnectTarget ct in connectTargets)
+                {
+                    if (ct.TargetId == knownTarget.UniqueId)
+                    {
+                        foundTargetInNewStatus = true;
+                        break;
+                    }
+                }
+
+                // Was connected but not reported connected this time:
+                if (!foundTargetInNewStatus)
+                {
+                    // If this is a sim target:
+                    // Just remove it, because we do not know the Gateway has been notified
+                    // that this sim target is gone.
+                    if (knownTarget.IsSimTarget)
+                    {
+                        knownTargetsToRemove.Add(knownTarget);
+                    }
+                    // If this is a gateway target, we KNOW the gateway knows the target has
+                    // been disconnected, so we only need to update the connection status.
+                    else if (knownTarget.GatewayConnected)
+                    {
+                        knownTarget.GatewayConnected = false;
+                        if (knownTarget.ConnectTarget != null)
+                        {
+                            knownTarget.ConnectTarget.Disconnect();
+                            knownTarget.ConnectTarget = null;
+                        }
+                        knownTarget.TepStatus = Connect_TEPStatusEnum.CONNECT_TEP_STATUS_UNKNOWN;
+                        knownTarget.TepExpirationDate = DateTime.MinValue;
+                        knownTarget.GtesStatus = Connect_GTESStatusEnum.CONNECT_GTES_STATUS_UNKNOWN;
+                        knownTarget.GtesExpirationDate = DateTime.MinValue;
+
+                        updatedTargets.Add(knownTarget);
+                    }
+                }
+            }
+
+            // Remove disconnected sim targets:
+            foreach (ConnectionMonitorTarget targetToRemove in knownTargetsToRemove)
+            {
+                _knownTargets.Remove(targetToRemove);
+            }
+        }
+
+        private void UpdateBtilStatus(List<ConnectionMonitorTarget> updatedTargets, List<ConnectionMonitorTarget> newTargets)
+        {
+            ConnectionMonitorTarget[] knownTargets = _knownTargets.ToArray();
+            foreach (ConnectionMonitorTarget knownTarget in knownTargets)
+            {
+                if (knownTarget.LegacyBtilEnabled && !string.IsNullOrEmpty(knownTarget.LegacyBtilComPort))
+                {
+                    if (knownTarget.LegacyBtilHandle != 0)
+                    {
+                        string imei = BtilManager.GetImei(knownTarget.LegacyBtilHandle);
+
+                        // The BTIL isn't a valid handle anymore... Set to false
+                        if (string.IsNullOrEmpty(imei) || imei != knownTarget.UniqueId)
+                        {
+                            knownTarget.LegacyBtilHandle = 0;
+                            knownTarget.LegacyBtilConnected = false;
+
+                            updatedTargets.Add(knownTarget);
+                        }
+                    }
+                    else
+                    {
+                        uint btilHandle = BtilManager.GetBtilHandle(knownTarget.UniqueId,
+                                                                    knownTarget.IsSimTarget,
+                                                                    knownTarget.LegacyBtilComPort);
+
+                        if (btilHandle != 0)
+                        {
+                            string imei = BtilManager.GetImei(btilHandle);
+
+                            if (!string.IsNullOrEmpty(imei) && (imei == knownTarget.UniqueId))
+                            {
+                                knownTarget.LegacyBtilHandle = btilHandle;
+                                knownTarget.LegacyBtilConnected = true;
+
+                                updatedTargets.Add(knownTarget);
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        public void Uninitialize()
+        {
+            // Release all btil handles in case another Connection Monitor is attempting
+            // to connect to the Btils.
+            foreach (ConnectionMonitorTarget knownTarget in _knownTargets)
+            {
+                if (knownTarget.LegacyBtilHandle != 0)
+                {
+                    BtilManager.ReleaseBtilHandle(knownTarget.LegacyBtilHandle);
+                }
+            }
+
+            BtilManager.Dispose();
+
+            ConnectManager.Dispose();
+        }
+
+        #endregion
+
+        #region Public methods
+
+        public void Shutdown()
+        {
+            Uninitialize();
+        }
+
+        public string[] GetTargets()
+        {
+            // In case the remoting client lists targets
+            // before they've been detected.
+            while (!_targetsScanned) {}
+
+            int numTargets = _knownTargets.Count;
+
+            if (numTargets == 0)
+            {
+                return new string[0];
+            }
+
+            string[] targets = new string[numTargets];
+
+            for (int i = 0; i < numTargets; i++)
+            {
+                targets[i] = _knownTargets[i].Serialize();
+            }
+
+            return targets;
+        }
+
+        public void AddTarget(ConnectionMonitorTarget newTarget)
+        {
+            _knownTargets.Add(newTarget);
+
+            if (TargetAdded != null)
+            {
+                TargetAdded(newTarget.Serialize());
+            }
+        }
+
+        public void DeleteTarget(UInt32 targetHandle)
+        {
+            ConnectionMonitorTarget target = GetTargetByHandle(targetHandle);
+
+            if (target != null)
+            {
+                _knownTargets.Remove(target);
+            }
+        }
+
+        public void UpdateTarget(ConnectionMonitorTarget updatedTarget)
+        {
+            ConnectionMonitorTarget knownTarget = GetTargetByHandle(updatedTarget.TargetHandle);
+
+            if (knownTarget == null)
+            {
+                return;
+            }
+
+            if (knownTarget.Name != updatedTarget.Name)
+            {
+                knownTarget.Name = updatedTarget.Name;
+            }
+
+            if (knownTarget.LegacyBtilEnabled != updatedTarget.LegacyBtilEnabled)
+            {
+                knownTarget.LegacyBtilEnabled = updatedTarget.LegacyBtilEnabled;
+
+                if (!knownTarget.LegacyBtilEnabled)
+                {
+                    knownTarget.LegacyBtilConnected = false;
+                    knownTarget.LegacyBtilHandle = 0;
+                }
+            }
+
+            if (knownTarget.LegacyBtilComPort != updatedTarget.LegacyBtilComPort)
+            {
+                knownTarget.LegacyBtilComPort = updatedTarget.LegacyBtilComPort;
+                knownTarget.LegacyBtilHandle = 0;
+            }
+
+            if (TargetStatusChanged != null)
+            {
+                TargetStatusChanged(knownTarget.Serialize());
+            }
+        }
+
+        #endregion
+
+        #region Private methods
+
+        private ConnectionMonitorTarget GetTargetByHandle(UInt32 targetHandle)
+        {
+            foreach (ConnectionMonitorTarget target in _knownTargets)
+            {
+                if (target.TargetHandle == targetHandle)
+                {
+                    return target;
+                }
+            }
+            return null;
+        }
+
+        private UInt32 GetNewTargetHandle()
+        {
+            UInt32 newHandle = 1;
+
+            foreach (ConnectionMonitorTarget target in _knownTargets)
+            {
+                if (target.TargetHandle >= newHandle)
+                {
+                    newHandle = target.TargetHandle + 1;
+                }
+            }
+
+            return newHandle;
+        }
+
+        #endregion
+    }
+}
