@@ -160,6 +160,7 @@ namespace ConnectionMonitor
                     if (knownTarget.UniqueId == ct.TargetId)
                     {
                         targetKnown = true;
+                        bool changed = false;
 
                         if (knownTarget.ConnectTarget == null)
                         {
@@ -174,30 +175,40 @@ namespace ConnectionMonitor
                         if (!knownTarget.GatewayConnected)
                         {
                             knownTarget.GatewayConnected = true;
+                            changed = true;
                         }
 
                         Connect_TEPStatusEnum tepStatus = knownTarget.ConnectTarget.TepStatus.state;
                         if (knownTarget.TepStatus != tepStatus)
                         {
                             knownTarget.TepStatus = tepStatus;
+                            changed = true;
                         }
 
                         DateTime tepExpirationDate = knownTarget.ConnectTarget.TepExpireDate;
                         if (knownTarget.TepExpirationDate != tepExpirationDate)
                         {
                             knownTarget.TepExpirationDate = tepExpirationDate;
+                            changed = true;
                         }
 
                         Connect_GTESStatusEnum gtesStatus = knownTarget.ConnectTarget.GtesStatus.state;
                         if (knownTarget.GtesStatus != gtesStatus)
                         {
                             knownTarget.GtesStatus = gtesStatus;
+                            changed = true;
                         }
 
                         DateTime gtesExpirationDate = knownTarget.ConnectTarget.GtesExpireDate;
                         if (knownTarget.GtesExpirationDate != gtesExpirationDate)
                         {
                             knownTarget.GtesExpirationDate = gtesExpirationDate;
+                            changed = true;
+                        }
+
+                        if (changed)
+                        {
+                            updatedTargets.Add(knownTarget);
                         }
 
                         break;
