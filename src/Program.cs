@@ -22,6 +22,8 @@ namespace ConnectionMonitor
 
             IDictionary properties = new Hashtable();
             properties["port"] = ConnectionMonitorService.TcpPort;
+            // Clients run on this machine: take no calls from other hosts.
+            properties["rejectRemoteRequests"] = true;
 
             TcpChannel channel = new TcpChannel(properties,
                                                 clientProvider,
