@@ -36,7 +36,7 @@ namespace ConnectionMonitor
         private System.Threading.Timer _gatewayStatusUpdater;
         private System.Threading.Timer _btilStatusUpdater;
 
-        private bool _targetsScanned;
+        private volatile bool _targetsScanned;
 
         #endregion
 
@@ -55,22 +55,29 @@ namespace ConnectionMonitor
             ConnectManager.Initialize();
             BtilManager.Initialize();
 
-            _knownTargets.Clear();
-
-            if (knownTargets != null && knownTargets.Length > 0)
+            lock (_knownTargets)
             {
-                _knownTargets.AddRange(knownTargets);
+                _knownTargets.Clear();
+
+                if (knownTargets != null && knownTargets.Length > 0)
+                {
+                    _knownTargets.AddRange(knownTargets);
+                }
             }
 
+            // The ticks reschedule through these fields: set them before the timers start.
             _gatewayStatusUpdater = new Timer(GatewayTimerTick,
                                               null,
-                                              0, // start immediately
+                                              Timeout.Infinite,
                                               Timeout.Infinite);
 
             _btilStatusUpdater = new Timer(BtilTimerTick,
                                            null,
-                                           5000,
+                                           Timeout.Infinite,
                                            Timeout.Infinite);
+
+            _gatewayStatusUpdater.Change(0, Timeout.Infinite); // start immediately
+            _btilStatusUpdater.Change(5000, Timeout.Infinite);
         }
 
         /// <summary>
@@ -95,14 +102,28 @@ namespace ConnectionMonitor
         {
             UpdateAllTargetsStatus(false);
 
-            _gatewayStatusUpdater.Change(2000, Timeout.Infinite);
+            lock (_knownTargets)
+            {
+                // null once Uninitialize has disposed it
+                if (_gatewayStatusUpdater != null)
+                {
+                    _gatewayStatusUpdater.Change(2000, Timeout.Infinite);
+                }
+            }
         }
 
         private void BtilTimerTick(object state)
         {
             UpdateAllTargetsStatus(true);
 
-            _btilStatusUpdater.Change(5000, Timeout.Infinite);
+            lock (_knownTargets)
+            {
+                // null once Uninitialize has disposed it
+                if (_btilStatusUpdater != null)
+                {
+                    _btilStatusUpdater.Change(5000, Timeout.Infinite);
+                }
+            }
         }
 
         #endregion
@@ -114,13 +135,17 @@ namespace ConnectionMonitor
             List<ConnectionMonitorTarget> updatedTargets = new List<ConnectionMonitorTarget>();
             List<ConnectionMonitorTarget> newTargets = new List<ConnectionMonitorTarget>();
 
-            if (!updateBtil)
+            // The client's calls change _knownTargets from other threads.
+            lock (_knownTargets)
             {
-                UpdateGatewayStatus(updatedTargets, newTargets);
-            }
-            else
-            {
-                UpdateBtilStatus(updatedTargets, newTargets);
+                if (!updateBtil)
+                {
+                    UpdateGatewayStatus(updatedTargets, newTargets);
+                }
+                else
+                {
+                    UpdateBtilStatus(updatedTargets, newTargets);
+                }
             }
 
             if (TargetStatusChanged != null)
@@ -337,6 +362,10 @@ namespace ConnectionMonitor
                     // that this sim target is gone.
                     if (knownTarget.IsSimTarget)
                     {
+                        if (knownTarget.ConnectTarget != null)
+                        {
+                            knownTarget.ConnectTarget.Disconnect();
+                        }
                         knownTargetsToRemove.Add(knownTarget);
                     }
                     // If this is a gateway target, we KNOW the gateway knows the target has
@@ -380,6 +409,7 @@ namespace ConnectionMonitor
                         // The BTIL isn't a valid handle anymore... Set to false
                         if (string.IsNullOrEmpty(imei) || imei != knownTarget.UniqueId)
                         {
+                            BtilManager.ReleaseBtilHandle(knownTarget.LegacyBtilHandle);
                             knownTarget.LegacyBtilHandle = 0;
                             knownTarget.LegacyBtilConnected = false;
 
@@ -403,6 +433,11 @@ namespace ConnectionMonitor
 
                                 updatedTargets.Add(knownTarget);
                             }
+                            else
+                            {
+                                // Another target's adapter: leave the port free.
+                                BtilManager.ReleaseBtilHandle(btilHandle);
+                            }
                         }
                     }
                 }
@@ -411,13 +446,28 @@ namespace ConnectionMonitor
 
         public void Uninitialize()
         {
-            // Release all btil handles in case another Connection Monitor is attempting
-            // to connect to the Btils.
-            foreach (ConnectionMonitorTarget knownTarget in _knownTargets)
+            lock (_knownTargets)
             {
-                if (knownTarget.LegacyBtilHandle != 0)
+                // Stop polling the managers disposed below.
+                if (_gatewayStatusUpdater != null)
                 {
-                    BtilManager.ReleaseBtilHandle(knownTarget.LegacyBtilHandle);
+                    _gatewayStatusUpdater.Dispose();
+                    _gatewayStatusUpdater = null;
+                }
+                if (_btilStatusUpdater != null)
+                {
+                    _btilStatusUpdater.Dispose();
+                    _btilStatusUpdater = null;
+                }
+
+                // Release all btil handles in case another Connection Monitor is attempting
+                // to connect to the Btils.
+                foreach (ConnectionMonitorTarget knownTarget in _knownTargets)
+                {
+                    if (knownTarget.LegacyBtilHandle != 0)
+                    {
+                        BtilManager.ReleaseBtilHandle(knownTarget.LegacyBtilHandle);
+                    }
                 }
             }
 
@@ -441,26 +491,32 @@ namespace ConnectionMonitor
             // before they've been detected.
             while (!_targetsScanned) {}
 
-            int numTargets = _knownTargets.Count;
-
-            if (numTargets == 0)
+            lock (_knownTargets)
             {
-                return new string[0];
+                int numTargets = _knownTargets.Count;
+
+                if (numTargets == 0)
+                {
+                    return new string[0];
+                }
+
+                string[] targets = new string[numTargets];
+
+                for (int i = 0; i < numTargets; i++)
+                {
+                    targets[i] = _knownTargets[i].Serialize();
+                }
+
+                return targets;
             }
-
-            string[] targets = new string[numTargets];
-
-            for (int i = 0; i < numTargets; i++)
-            {
-                targets[i] = _knownTargets[i].Serialize();
-            }
-
-            return targets;
         }
 
         public void AddTarget(ConnectionMonitorTarget newTarget)
         {
-            _knownTargets.Add(newTarget);
+            lock (_knownTargets)
+            {
+                _knownTargets.Add(newTarget);
+            }
 
             if (TargetAdded != null)
             {
@@ -470,43 +526,70 @@ namespace ConnectionMonitor
 
         public void DeleteTarget(UInt32 targetHandle)
         {
-            ConnectionMonitorTarget target = GetTargetByHandle(targetHandle);
-
-            if (target != null)
+            lock (_knownTargets)
             {
-                _knownTargets.Remove(target);
+                ConnectionMonitorTarget target = GetTargetByHandle(targetHandle);
+
+                if (target != null)
+                {
+                    // Release what the service holds for it.
+                    if (target.LegacyBtilHandle != 0)
+                    {
+                        BtilManager.ReleaseBtilHandle(target.LegacyBtilHandle);
+                    }
+                    if (target.ConnectTarget != null)
+                    {
+                        target.ConnectTarget.Disconnect();
+                    }
+
+                    _knownTargets.Remove(target);
+                }
             }
         }
 
         public void UpdateTarget(ConnectionMonitorTarget updatedTarget)
         {
-            ConnectionMonitorTarget knownTarget = GetTargetByHandle(updatedTarget.TargetHandle);
+            ConnectionMonitorTarget knownTarget;
 
-            if (knownTarget == null)
+            lock (_knownTargets)
             {
-                return;
-            }
+                knownTarget = GetTargetByHandle(updatedTarget.TargetHandle);
 
-            if (knownTarget.Name != updatedTarget.Name)
-            {
-                knownTarget.Name = updatedTarget.Name;
-            }
-
-            if (knownTarget.LegacyBtilEnabled != updatedTarget.LegacyBtilEnabled)
-            {
-                knownTarget.LegacyBtilEnabled = updatedTarget.LegacyBtilEnabled;
-
-                if (!knownTarget.LegacyBtilEnabled)
+                if (knownTarget == null)
                 {
+                    return;
+                }
+
+                if (knownTarget.Name != updatedTarget.Name)
+                {
+                    knownTarget.Name = updatedTarget.Name;
+                }
+
+                if (knownTarget.LegacyBtilEnabled != updatedTarget.LegacyBtilEnabled)
+                {
+                    knownTarget.LegacyBtilEnabled = updatedTarget.LegacyBtilEnabled;
+
+                    if (!knownTarget.LegacyBtilEnabled)
+                    {
+                        if (knownTarget.LegacyBtilHandle != 0)
+                        {
+                            BtilManager.ReleaseBtilHandle(knownTarget.LegacyBtilHandle);
+                        }
+                        knownTarget.LegacyBtilConnected = false;
+                        knownTarget.LegacyBtilHandle = 0;
+                    }
+                }
+
+                if (knownTarget.LegacyBtilComPort != updatedTarget.LegacyBtilComPort)
+                {
+                    knownTarget.LegacyBtilComPort = updatedTarget.LegacyBtilComPort;
+                    if (knownTarget.LegacyBtilHandle != 0)
+                    {
+                        BtilManager.ReleaseBtilHandle(knownTarget.LegacyBtilHandle);
+                    }
                     knownTarget.LegacyBtilConnected = false;
                     knownTarget.LegacyBtilHandle = 0;
                 }
-            }
-
-            if (knownTarget.LegacyBtilComPort != updatedTarget.LegacyBtilComPort)
-            {
-                knownTarget.LegacyBtilComPort = updatedTarget.LegacyBtilComPort;
-                knownTarget.LegacyBtilHandle = 0;
             }
 
             if (TargetStatusChanged != null)

@@ -153,6 +153,11 @@ namespace ConnectionMonitor.Tests
             ConnectionMonitorTarget unplugged = client.WaitFor(Changed, t => t.UniqueId == "700002");
             Assert.False(unplugged.LegacyBtilConnected);
             Assert.Equal(0u, unplugged.LegacyBtilHandle);
+
+            // The handles dropped above left both ports free.
+            Devices.Set("btil COM71 700001", "btil COM72 700002");
+            client.WaitFor(Changed, t => t.UniqueId == "700001" && t.LegacyBtilConnected);
+            client.WaitFor(Changed, t => t.UniqueId == "700002" && t.LegacyBtilConnected);
         }
 
         #endregion
@@ -182,6 +187,24 @@ namespace ConnectionMonitor.Tests
 
             Assert.Equal("Known 900001", client.WaitFor(Added, t => t.UniqueId == "900001").Name);
             Assert.Contains(client.Targets(), t => t.UniqueId == "900001");
+
+            // Targets added while the gateway scans thousands of known ones.
+            String[] gateway = new String[30];
+            for (UInt32 i = 0; i < 3000; i++)
+            {
+                client.Service.AddTarget(MonitorClient.Known("900002", 10 + i));
+            }
+            for (int i = 0; i < gateway.Length; i++)
+            {
+                gateway[i] = Devices.Gateway("9001" + (10 + i), "9001" + (10 + i));
+            }
+            Devices.Set(gateway);
+            DateTime deadline = DateTime.UtcNow.AddSeconds(12);
+            while (client.Events(Added, "900139").Count == 0 && DateTime.UtcNow < deadline)
+            {
+                client.Service.AddTarget(MonitorClient.Known("900002", 2));
+            }
+            Assert.True(client.WaitFor(Added, t => t.UniqueId == "900139").GatewayConnected);
         }
 
         [Fact]
@@ -212,6 +235,7 @@ namespace ConnectionMonitor.Tests
             moved = client.WaitFor(Changed, t => t.UniqueId == "110001");
             Assert.Equal("Moved", moved.Name);
             Assert.Equal("COM113", moved.LegacyBtilComPort);
+            Assert.False(moved.LegacyBtilConnected);
             Assert.Equal(0u, moved.LegacyBtilHandle);
 
             ConnectionMonitorTarget disabled = MonitorClient.Known("110002", 2);
@@ -239,6 +263,12 @@ namespace ConnectionMonitor.Tests
             Assert.Null(BtilManager.GetImei(handle));
             Assert.Equal(0u, BtilManager.GetBtilHandle("120002", false, "COM122"));
             Assert.Empty(ConnectManager.ListTargets(true, true));
+
+            // It polls no more: a new service's first BTIL tick comes after two gateway ticks.
+            Devices.Set("btil COM122 120002");
+            MonitorClient next = new MonitorClient(MonitorClient.Known("120002", 1, "COM122"));
+            next.WaitFor(Changed, t => t.LegacyBtilConnected);
+            Assert.DoesNotContain(client.Events(Changed, "120001"), t => !t.GatewayConnected);
         }
 
         #endregion
