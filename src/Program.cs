@@ -31,7 +31,6 @@ namespace ConnectionMonitor
 
             ChannelServices.RegisterChannel(channel, false);
 
-            Type remoteType = Type.GetType("ConnectionMonitor");
             RemotingConfiguration.RegisterWellKnownServiceType(
                 typeof(ConnectionMonitorService), "ConnectionMonitor",
                 WellKnownObjectMode.Singleton);
