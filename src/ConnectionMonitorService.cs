@@ -277,14 +277,14 @@ namespace ConnectionMonitor
 
                     if (!matchedByName)
                     {
-                        ConnectionMonitorTarget cmMonitorTarget = new ConnectionMonitorTarget();
+                        ConnectionMonitorTarget newTarget = new ConnectionMonitorTarget();
 
-                        cmMonitorTarget.ConnectTarget = ct;
-                        cmMonitorTarget.ConnectTarget.Connect();
-                        cmMonitorTarget.GatewayConnected = true;
-                        cmMonitorTarget.IsSimTarget = ct.IMEI != ct.TargetId;
+                        newTarget.ConnectTarget = ct;
+                        newTarget.ConnectTarget.Connect();
+                        newTarget.GatewayConnected = true;
+                        newTarget.IsSimTarget = ct.IMEI != ct.TargetId;
 
-                        if (cmMonitorTarget.IsSimTarget)
+                        if (newTarget.IsSimTarget)
                         {
                             // Use the name from the target repository if there is one.
                             // Otherwise the name can only be determined while the sim target
@@ -292,11 +292,11 @@ namespace ConnectionMonitor
                             // the target dll's path.
                             if (!string.IsNullOrEmpty(simTargetName))
                             {
-                                cmMonitorTarget.Name = simTargetName;
+                                newTarget.Name = simTargetName;
                             }
                             else
                             {
-                                cmMonitorTarget.Name = ct.TargetId;
+                                newTarget.Name = ct.TargetId;
 
                                 Process[] processes = Process.GetProcessesByName("SimTargetExecutor");
                                 foreach (Process process in processes)
@@ -307,7 +307,7 @@ namespace ConnectionMonitor
                                         {
                                             if (module.FileName.ToLower().Contains("target.dll"))
                                             {
-                                                cmMonitorTarget.Name = Directory.GetParent(module.FileName).Name;
+                                                newTarget.Name = Directory.GetParent(module.FileName).Name;
                                                 break;
                                             }
                                         }
@@ -318,21 +318,21 @@ namespace ConnectionMonitor
                         }
                         else
                         {
-                            cmMonitorTarget.Name = ct.TargetId;
+                            newTarget.Name = ct.TargetId;
                         }
 
-                        cmMonitorTarget.TargetHandle = GetNewTargetHandle();
-                        cmMonitorTarget.UniqueId = ct.TargetId;
-                        if (!cmMonitorTarget.IsSimTarget)
+                        newTarget.TargetHandle = GetNewTargetHandle();
+                        newTarget.UniqueId = ct.TargetId;
+                        if (!newTarget.IsSimTarget)
                         {
-                            cmMonitorTarget.TepStatus = ct.TepStatus.state;
-                            cmMonitorTarget.TepExpirationDate = ct.TepExpireDate;
-                            cmMonitorTarget.GtesStatus = ct.GtesStatus.state;
-                            cmMonitorTarget.GtesExpirationDate = ct.GtesExpireDate;
+                            newTarget.TepStatus = ct.TepStatus.state;
+                            newTarget.TepExpirationDate = ct.TepExpireDate;
+                            newTarget.GtesStatus = ct.GtesStatus.state;
+                            newTarget.GtesExpirationDate = ct.GtesExpireDate;
                         }
 
-                        _knownTargets.Add(cmMonitorTarget);
-                        newTargets.Add(cmMonitorTarget);
+                        _knownTargets.Add(newTarget);
+                        newTargets.Add(newTarget);
                     }
                 }
             }
